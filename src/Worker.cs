@@ -51,7 +51,7 @@ namespace modemsearchNew
                         await WriteToLogfile($"{GetTimeStamp()}: Stopping smstools...");
 
                         Process.Start(new ProcessStartInfo(){WorkingDirectory="/sbin", FileName="service", Arguments="smstools stop"}).WaitForExit();
-                        Process.Start(new ProcessStartInfo(){WorkingDirectory="/usr/bin", FileName="truncate", Arguments="-s 0 /var/ramlog/smsd_run_GSM*"}).WaitForExit();
+                        Process.Start(new ProcessStartInfo(){WorkingDirectory="/usr/bin", FileName="sh", Arguments="-c \"truncate -c -s 0 /var/ramlog/smsd_run_GSM*\""}).WaitForExit();
 
                         if(modemStatus.FailedModemCount != 0)
                             Process.Start(new ProcessStartInfo(){WorkingDirectory="/bin", FileName="rm", Arguments="-rf /var/spool/sms/stats/status"}).WaitForExit();
