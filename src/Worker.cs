@@ -153,8 +153,7 @@ namespace modemsearchNew
                 
                 if(modemStatus.FailedModemCount != 0)
                 {
-                    var tmp = File.ReadAllText(FileName);
-                    await WriteToLogfile($"{GetTimeStamp()}" + Environment.NewLine + Environment.NewLine + tmp + Environment.NewLine);
+                    await WriteToLogfile($"{GetTimeStamp()}" + Environment.NewLine + Environment.NewLine + File.ReadAllText(FileName) + Environment.NewLine);
                 }
                 await WriteToLogfile($"{GetTimeStamp()}: Modem count from {FileName} is: {modemStatus.ModemCount}");
             
